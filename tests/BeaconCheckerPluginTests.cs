@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using System.Linq;
+using BeaconChecker.Properties;
+using Config;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BeaconChecker.Tests
+{
+    /// <summary>
+    /// Writes beacons into the current user's registry, where the host's machine keeps them, and
+    /// loads the plug-in as the host does. The Store key is cleared before each test and removed
+    /// after it.
+    /// </summary>
+    public class BeaconCheckerPluginTests : System.IDisposable
+    {
+        private const string StoreKeyName = "SOFTWARE\\Citrix\\Receiver\\SR\\Store";
+
+        public BeaconCheckerPluginTests()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(StoreKeyName, false);
+        }
+
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(StoreKeyName, false);
+        }
+
+        private static void AddBeacon(string account, string beaconsKeyName, string type, string address)
+        {
+            var keyName = string.Join("\\", StoreKeyName, account, beaconsKeyName, "Internal", type);
+            using (var key = Registry.CurrentUser.CreateSubKey(keyName))
+            {
+                key.SetValue("Address", address);
+            }
+        }
+
+        private static IChecker CheckerFor(params string[] addresses)
+        {
+            for (int i = 0; i < addresses.Length; i++)
+            {
+                AddBeacon("account", "Beacons", "Addr" + i, addresses[i]);
+            }
+            return new BeaconCheckerPlugin();
+        }
+
+        [Fact]
+        public void GetBeaconAddresses_CollectsEachAddressOnceFromEveryBeaconsKey()
+        {
+            AddBeacon("first", "BEACONS", "Addr0", "https://a.example");
+            AddBeacon("first", "BEACONS", "Addr1", "https://b.example");
+            AddBeacon("second", "beacons", "Addr0", "https://a.example");
+            AddBeacon("third", "Gateways", "Addr0", "https://c.example");
+
+            var addresses = BeaconCheckerPlugin.GetBeaconAddresses();
+
+            Assert.Equal(new[] { "https://a.example", "https://b.example" }, addresses.OrderBy(a => a));
+        }
+
+        [Fact]
+        public void GetBeaconAddresses_WithoutStoreKey_IsEmpty()
+        {
+            Assert.Empty(BeaconCheckerPlugin.GetBeaconAddresses());
+        }
+
+        [Fact]
+        public void GetTestsInfo_ListsOneCheckPerAddress_SharesAddUpTo100()
+        {
+            var infos = CheckerFor("https://a.example", "https://b.example", "https://c.example").GetTestsInfo();
+
+            Assert.Equal(new[] { 1, 2, 3 }.Select(n => Resources.test_beacon + n), infos.Select(i => i.Name));
+            Assert.All(infos, i => Assert.Equal(Resources.suite_beacon, i.Suite));
+            Assert.Equal(new[] { 34, 33, 33 }, infos.Select(i => i.PercentOfTotalTime));
+        }
+
+        [Fact]
+        public void GetTestsInfo_WithoutAddresses_ListsNoCheck()
+        {
+            Assert.Empty(new BeaconCheckerPlugin().GetTestsInfo());
+        }
+    }
+}
