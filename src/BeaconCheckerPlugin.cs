@@ -256,7 +256,7 @@ namespace BeaconChecker
                 for (int i = 0; i < 10; i++)
                 {
                     var request = (HttpWebRequest)WebRequest.Create(address);
-                    request.Headers.Add(HttpRequestHeader.UserAgent, UserAgent);
+                    request.UserAgent = UserAgent;
                     // GetResponse raises WebException for error statuses, so those go to the catch
                     // rather than only skipping the counter.
                     var response = (HttpWebResponse)request.GetResponse();
@@ -264,6 +264,7 @@ namespace BeaconChecker
                     {
                         succeededCounter++;
                     }
+                    response.Close();
                 }
 
             }

@@ -80,5 +80,60 @@ namespace BeaconChecker.Tests
         {
             Assert.Empty(new BeaconCheckerPlugin().GetTestsInfo());
         }
+
+        [Theory]
+        [InlineData(10, ResultCode.Pass, nameof(Resources.details_beacon_pass))]
+        [InlineData(5, ResultCode.Unknown, nameof(Resources.details_beacon_partial))]
+        public void RunTest_RatesAddressByOkAnswers(int okRequests, ResultCode expectedCode, string expectedMessage)
+        {
+            using (var server = new BeaconServer(n => n <= okRequests ? 200 : 204))
+            {
+                var checker = CheckerFor(server.Address);
+
+                var result = checker.RunTest(checker.GetTestsInfo()[0].Name);
+
+                Assert.Equal(expectedCode, result.Code);
+                Assert.Equal(string.Format(Resources.ResourceManager.GetString(expectedMessage), server.Address), result.Message);
+            }
+        }
+
+        [Fact]
+        public void RunTest_NothingListening_Fails()
+        {
+            var address = "http://127.0.0.1:" + BeaconServer.FreePort() + "/";
+            var checker = CheckerFor(address);
+
+            var result = checker.RunTest(checker.GetTestsInfo()[0].Name);
+
+            Assert.Equal(ResultCode.Fail, result.Code);
+            Assert.Equal(string.Format(Resources.details_beacon_fail, address), result.Message);
+        }
+
+        [Fact]
+        public void RunTest_UnknownName_FailsNamingIt()
+        {
+            var result = CheckerFor("https://a.example").RunTest("no such check");
+
+            Assert.Equal(ResultCode.Fail, result.Code);
+            Assert.Equal(string.Format(Resources.Error_UnknownTest_0, "no such check"), result.Message);
+        }
+
+        [Fact]
+        public void RunTest_KeepsResultPerAddressUntilGetTestsInfo()
+        {
+            using (var server = new BeaconServer(n => 200))
+            {
+                var checker = CheckerFor(server.Address);
+                var name = checker.GetTestsInfo()[0].Name;
+
+                checker.RunTest(name);
+                checker.RunTest(name);
+                Assert.Equal(10, server.Requests);
+
+                checker.GetTestsInfo();
+                checker.RunTest(name);
+                Assert.Equal(20, server.Requests);
+            }
+        }
     }
 }
