@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using BeaconChecker.Properties;
 using Config;
@@ -10,7 +9,7 @@ using Xunit;
 namespace BeaconChecker.Tests
 {
     /// <summary>
-    /// Writes beacons into the current user's registry, where the host's machine keeps them, and
+    /// Writes beacons into the current user's registry, where the plug-in reads them, and
     /// loads the plug-in as the host does. The Store key is cleared before each test and removed
     /// after it.
     /// </summary>
