@@ -106,9 +106,13 @@ namespace BeaconChecker
                                             {
                                                 continue;
                                             }
-                                            // GetValue returns null when Address is absent, so the
-                                            // cast gives null rather than throwing.
+                                            // GetValue returns null when Address is absent. Such a
+                                            // key holds no beacon and is skipped.
                                             var address = (string)beaconTypeKey.GetValue("Address");
+                                            if (address == null)
+                                            {
+                                                continue;
+                                            }
                                             addresses.Add(address);
                                         }
                                     }

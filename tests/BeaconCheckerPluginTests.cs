@@ -52,6 +52,7 @@ namespace BeaconChecker.Tests
             AddBeacon("first", "BEACONS", "Addr1", "https://b.example");
             AddBeacon("second", "beacons", "Addr0", "https://a.example");
             AddBeacon("third", "Gateways", "Addr0", "https://c.example");
+            Registry.CurrentUser.CreateSubKey(string.Join("\\", StoreKeyName, "first", "BEACONS", "Internal", "NoAddress")).Close();
 
             var addresses = BeaconCheckerPlugin.GetBeaconAddresses();
 
