@@ -62,9 +62,9 @@ namespace BeaconChecker
                 {
                     return addresses;
                 }
-                foreach (var subKeyName1 in key.GetSubKeyNames()) //list receiver accounts proto://url
+                foreach (var accountKeyName in key.GetSubKeyNames()) //list receiver accounts proto://url
                 {
-                    using (var accountStoreKey = key.OpenSubKey(subKeyName1))
+                    using (var accountStoreKey = key.OpenSubKey(accountKeyName))
                     {
                         // OpenSubKey returns null if a key vanishes or can't be opened between
                         // listing and opening. Each level then skips that entry instead of
@@ -76,31 +76,31 @@ namespace BeaconChecker
                         var storeSubKeysNames = accountStoreKey.GetSubKeyNames();
                         // The Beacons key is matched case-insensitively. An account without it is
                         // skipped.
-                        var storeMainKeyName = storeSubKeysNames.FirstOrDefault(sk => // Find the key named 'beacons'
+                        var beaconsKeyName = storeSubKeysNames.FirstOrDefault(sk => // Find the key named 'beacons'
                                     sk.Equals("Beacons", StringComparison.OrdinalIgnoreCase));
-                        if (storeMainKeyName == null)
+                        if (beaconsKeyName == null)
                         {
                             continue;
                         }
 
-                        using (var storesKey = accountStoreKey.OpenSubKey(storeMainKeyName))
+                        using (var beaconsKey = accountStoreKey.OpenSubKey(beaconsKeyName))
                         {
-                            if(storesKey == null)
+                            if(beaconsKey == null)
                             {
                                 continue;
                             }
-                            foreach (var subKeyName2 in storesKey.GetSubKeyNames())
+                            foreach (var usageKeyName in beaconsKey.GetSubKeyNames())
                             {
 
-                                using (var usageKey = storesKey.OpenSubKey(subKeyName2))
+                                using (var usageKey = beaconsKey.OpenSubKey(usageKeyName))
                                 {
                                     if (usageKey == null)
                                     {
                                         continue;
                                     }
-                                    foreach (var subKeyName3 in usageKey.GetSubKeyNames())
+                                    foreach (var beaconTypeKeyName in usageKey.GetSubKeyNames())
                                     {
-                                        using (var beaconTypeKey = usageKey.OpenSubKey(subKeyName3))
+                                        using (var beaconTypeKey = usageKey.OpenSubKey(beaconTypeKeyName))
                                         {
                                             if (beaconTypeKey == null)
                                             {
