@@ -127,7 +127,6 @@ namespace BeaconChecker
 
         private static List<BeaconTestSuite> ListTestSuites()
         {
-            var test_beacon = Properties.Resources.test_beacon;
             var beaconTestSuites = new List<BeaconTestSuite>();
 
             var distinctBeaconAddresses = GetBeaconAddresses();
@@ -137,19 +136,15 @@ namespace BeaconChecker
             // therefore follows that order, not the registry order.
             for (int i = 0; i < distinctBeaconAddresses.Count; i++)
             {
-                var test = new BeaconTestCase(
-                    test_beacon + (i + 1).ToString(),
+                testArr[i] = new BeaconTestCase(
+                    Properties.Resources.test_beacon + (i + 1).ToString(),
                     TimeSpan.FromMilliseconds(100),
                     distinctBeaconAddresses.ElementAt(i));
-                testArr[i] = test;
             }
 
             beaconTestSuites.Add(new BeaconTestSuite(Properties.Resources.suite_beacon, testArr));
 
-            var combinedBeaconTestSuites = new List<BeaconTestSuite>();
-            combinedBeaconTestSuites.AddRange(beaconTestSuites);
-
-            return combinedBeaconTestSuites;
+            return beaconTestSuites;
             
         }
 
@@ -195,10 +190,9 @@ namespace BeaconChecker
                     total += info.PercentOfTotalTime;
                 }
 
-                var firstCount = testsInfo[0].PercentOfTotalTime;
                 // The first test absorbs the rounding gap. In the three-test example it becomes
                 // 100 - 99 + 33 = 34, so the shares add to exactly 100.
-                testsInfo[0].PercentOfTotalTime = 100 - total + firstCount; ;
+                testsInfo[0].PercentOfTotalTime = 100 - total + testsInfo[0].PercentOfTotalTime;
             }
 
 
