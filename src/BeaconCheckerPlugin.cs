@@ -172,8 +172,8 @@ namespace BeaconChecker
                     testInfo.Name = test.Name;
                     testInfo.Suite = suite.Name;
                     // Integer cast truncates each share, so the sum can fall short of 100. With
-                    // three tests of 100 ms each, every share is 300 * 0 + 100 * 100 / 300 = 33,
-                    // and the sum is 99.
+                    // three tests of 100 ms each, every share is 100 * 100 / 300 = 33, and the
+                    // sum is 99.
                     testInfo.PercentOfTotalTime = (int)(test.EstimatedDuration.TotalMilliseconds * 100 / totalEstimatedDuration.TotalMilliseconds);
 
                     testsInfo.Add(testInfo);
